@@ -1,7 +1,6 @@
 namespace AIStudio;
 
 using AIStudio.Commands;
-using AIStudio.Common;
 using AIStudio.Models;
 using AIStudio.Options;
 using AIStudio.Options.Core;

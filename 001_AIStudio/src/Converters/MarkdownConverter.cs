@@ -18,7 +18,6 @@ using Markdig.Syntax.Inlines;
 using Microsoft.VisualStudio.PlatformUI;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using Microsoft;
 using System.Windows.Input;
 using Block = System.Windows.Documents.Block;

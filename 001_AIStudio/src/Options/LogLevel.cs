@@ -5,7 +5,7 @@ namespace AIStudio.Options
         /// <summary>
         /// Detailed lets the log service record full request and response content.
         /// </summary>
-        Simple,
+        Basic,
 
         Detailed
     }

@@ -922,7 +922,7 @@ namespace AIStudio.ToolWindows
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
-                if (result == MessageBoxResult.Yes)
+                if (result == System.Windows.MessageBoxResult.Yes)
                 {
                     // Delete the chat history
                     await _viewModel.DeleteChatAsync(chatItem.Id);

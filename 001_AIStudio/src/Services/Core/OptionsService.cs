@@ -85,7 +85,7 @@ namespace AIStudio.Services.Core
                     handler.UseSocksProxy(
                         _package.GeneralOptions.ProxyHost,
                         _package.GeneralOptions.ProxyPort,
-                        SocksWebProxy.SocksVersion.Five,
+                        SocksWebProxy.SocksVersion.Socks5,
                         _package.GeneralOptions.ProxyUsername,
                         _package.GeneralOptions.ProxyPassword,
                         true);
