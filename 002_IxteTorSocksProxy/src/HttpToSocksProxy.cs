@@ -272,7 +272,7 @@ namespace IxteTor.SocksProxy
             }
 
             // 构建SOCKS4请求
-            var request = new byte[9 + userIdBytes.Length + hostBytes.Length];
+            var request = new byte[8 + userIdBytes.Length + hostBytes.Length];
             int offset = 0;
 
             // VN - SOCKS版本(4)

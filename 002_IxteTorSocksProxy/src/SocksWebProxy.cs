@@ -10,8 +10,8 @@ using System.Threading;
 namespace IxteTor.SocksProxy
 {
     /// <summary>
-    /// One shared relay per host, port, version and username; IWebProxy points every request at
-    /// that loopback relay.
+    /// One shared relay per host, port, version, username and password; IWebProxy points every
+    /// request at that loopback relay.
     /// </summary>
     public class SocksWebProxy : IWebProxy, IDisposable
     {
@@ -19,6 +19,7 @@ namespace IxteTor.SocksProxy
         private static Timer _cleanupTimer;
         private static readonly object _cleanupLock = new();
         private static readonly ConditionalWeakTable<HttpMessageHandler, HandlerTracker> _handlerTrackers = new();
+        private static readonly object _trackerLock = new();
 
         public enum SocksVersion { Socks4, Socks4a, Socks5 }
 
@@ -33,6 +34,7 @@ namespace IxteTor.SocksProxy
         private readonly SocksWebProxyOptions _options;
         private DateTime _lastUsedTime;
         private bool _disposed;
+        private int _handlerCount;
 
         public ICredentials Credentials
         {
@@ -55,34 +57,38 @@ namespace IxteTor.SocksProxy
             SocksWebProxyOptions options = null,
             HttpMessageHandler handler = null)
         {
-            // The password is not part of the key, so a later call with a different password
-            // reuses the relay created with the first one.
-            string key = GetCacheKey(host, port, version, username);
+            string key = GetCacheKey(host, port, version, username, password);
 
-            // The factory may run more than once under contention; a relay it creates that loses
-            // the race is started but never stored or stopped.
-            var proxy = _proxyCache.GetOrAdd(key, _ =>
+            // The lock keeps a tracker's finalizer from releasing a relay between the lookup and
+            // the registration of a new handler.
+            lock (_trackerLock)
             {
-                var newProxy = new SocksWebProxy(host, port, version, username, password,
-                    options ?? SocksWebProxyOptions.Default);
-
-                if (newProxy._options.EnableAutoCleanup)
+                // The factory may run more than once under contention; a relay it creates that
+                // loses the race is started but never stored or stopped.
+                var proxy = _proxyCache.GetOrAdd(key, _ =>
                 {
-                    EnsureCleanupTimer(newProxy._options.CleanupInterval);
+                    var newProxy = new SocksWebProxy(host, port, version, username, password,
+                        options ?? SocksWebProxyOptions.Default);
+
+                    if (newProxy._options.EnableAutoCleanup)
+                    {
+                        EnsureCleanupTimer(newProxy._options.CleanupInterval);
+                    }
+
+                    return newProxy;
+                });
+
+                // 只有在跟随模式下才注册handler
+                if (handler != null && !proxy._options.EnableAutoCleanup)
+                {
+                    // GetValue attaches one tracker per handler, and each tracker counts as one
+                    // user of the relay; the relay is removed and disposed when the last
+                    // handler that uses it is collected.
+                    _handlerTrackers.GetValue(handler, h => new HandlerTracker(proxy, key));
                 }
 
-                return newProxy;
-            });
-
-            // 只有在跟随模式下才注册handler
-            if (handler != null && !proxy._options.EnableAutoCleanup)
-            {
-                // GetValue attaches one tracker per handler; when the handler is collected, the
-                // tracker's finalizer removes and disposes the cached relay.
-                _handlerTrackers.GetValue(handler, h => new HandlerTracker(proxy, key));
+                return proxy;
             }
-
-            return proxy;
         }
 
         public Uri GetProxy(Uri destination)
@@ -143,9 +149,9 @@ namespace IxteTor.SocksProxy
             }
         }
 
-        private static string GetCacheKey(string host, int port, SocksVersion version, string username)
+        private static string GetCacheKey(string host, int port, SocksVersion version, string username, string password)
         {
-            return $"{host}:{port}:{version}:{username}";
+            return $"{host}:{port}:{version}:{username}:{password}";
         }
 
         private static int GetAvailablePort()
@@ -231,21 +237,30 @@ namespace IxteTor.SocksProxy
 
         private class HandlerTracker
         {
-            private readonly WeakReference<SocksWebProxy> _proxyRef;
+            // A strong reference: a weak one can be finalized before this tracker, which then
+            // could no longer reach its relay. The cache holds the relay anyway.
+            private readonly SocksWebProxy _proxy;
             private readonly string _cacheKey;
 
             public HandlerTracker(SocksWebProxy proxy, string cacheKey)
             {
-                _proxyRef = new WeakReference<SocksWebProxy>(proxy);
+                _proxy = proxy;
                 _cacheKey = cacheKey;
+                proxy._handlerCount++;
             }
 
             ~HandlerTracker()
             {
-                // 当HttpMessageHandler被释放时，尝试清理对应的代理
-                if (_proxyCache.TryRemove(_cacheKey, out var proxy))
+                // 当HttpMessageHandler被释放时，尝试清理对应的代理: only the last handler's
+                // tracker removes the relay, and only while the cache still holds this relay.
+                lock (_trackerLock)
                 {
-                    proxy.Dispose();
+                    if (--_proxy._handlerCount == 0 &&
+                        _proxyCache.TryGetValue(_cacheKey, out var cached) && cached == _proxy &&
+                        _proxyCache.TryRemove(_cacheKey, out _))
+                    {
+                        _proxy.Dispose();
+                    }
                 }
             }
         }

@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using AIStudio.Tests.Support;
+using IxteTor.SocksProxy;
+using Xunit;
+
+namespace AIStudio.Tests
+{
+    /// <summary>
+    /// Starts the SOCKS servers once for the class: ssh -D for every version, microsocks for
+    /// user/password and, bound to 127.0.0.2 for its outgoing side, for telling a tunnelled
+    /// request from a direct one.
+    /// </summary>
+    public sealed class SocksServers : IDisposable
+    {
+        public EchoHttpServer Target { get; } = new EchoHttpServer();
+        public SshSocksServer Ssh { get; } = new SshSocksServer();
+        public ServerProcess Microsocks { get; }
+        public ServerProcess MicrosocksWithAuth { get; }
+
+        public SocksServers()
+        {
+            var port = ServerProcess.FreePort();
+            Microsocks = new ServerProcess(port, "microsocks", "-i", "127.0.0.1", "-p", port.ToString(), "-b", "127.0.0.2");
+            port = ServerProcess.FreePort();
+            MicrosocksWithAuth = new ServerProcess(port, "microsocks", "-i", "127.0.0.1", "-p", port.ToString(), "-u", "alice", "-P", "secret");
+        }
+
+        public void Dispose()
+        {
+            // Stops the relays while the thread pool still runs; their own clean-up at process
+            // exit can wait forever under Mono.
+            SocksWebProxy.CleanupAll();
+            Microsocks.Dispose();
+            MicrosocksWithAuth.Dispose();
+            Ssh.Dispose();
+            Target.Dispose();
+        }
+    }
+
+    public class SocksProxyTests : IClassFixture<SocksServers>
+    {
+        private readonly SocksServers _servers;
+
+        public SocksProxyTests(SocksServers servers)
+        {
+            _servers = servers;
+        }
+
+        private static HttpClientHandler Handler(int port, SocksWebProxy.SocksVersion version = SocksWebProxy.SocksVersion.Socks5,
+            string user = null, string password = null) =>
+            new HttpClientHandler().UseSocksProxy("127.0.0.1", port, version, user, password);
+
+        private async Task<string> GetAsync(HttpClientHandler handler, string host = "127.0.0.1", string path = "/")
+        {
+            using var client = new HttpClient(handler, false) { Timeout = TimeSpan.FromSeconds(10) };
+            return await client.GetStringAsync($"http://{host}:{_servers.Target.Port}{path}");
+        }
+
+        [Theory]
+        [InlineData(SocksWebProxy.SocksVersion.Socks4, "127.0.0.1")]
+        [InlineData(SocksWebProxy.SocksVersion.Socks4a, "localhost")]
+        [InlineData(SocksWebProxy.SocksVersion.Socks5, "localhost")]
+        public async Task EachVersionReachesTheTargetWithTheRequestIntact(SocksWebProxy.SocksVersion version, string host)
+        {
+            var echo = await GetAsync(Handler(_servers.Ssh.Port, version), host, "/path?x=1");
+
+            var requestLine = echo.Split('\n')[1];
+            Assert.StartsWith("GET ", requestLine);
+            Assert.Contains("/path?x=1 HTTP/1.1", requestLine);
+        }
+
+        [Fact]
+        public async Task UserAndPasswordAreCheckedForEveryPassword()
+        {
+            var port = _servers.MicrosocksWithAuth.Port;
+            Assert.Contains("GET http://", await GetAsync(Handler(port, user: "alice", password: "secret")));
+
+            // A wrong password after a right one must get its own relay and be refused.
+            await Assert.ThrowsAnyAsync<Exception>(() => GetAsync(Handler(port, user: "alice", password: "wrong")));
+        }
+
+        [Fact]
+        public async Task ConnectTunnelCarriesBytesBothWays()
+        {
+            var handler = Handler(_servers.Microsocks.Port);
+            var relay = handler.Proxy.GetProxy(new Uri("https://example.invalid/"));
+            using var client = new TcpClient();
+            await client.ConnectAsync(relay.Host, relay.Port);
+            var stream = client.GetStream();
+            stream.ReadTimeout = 10000;
+            var target = $"127.0.0.1:{_servers.Target.Port}";
+            var connect = Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n\r\n");
+            await stream.WriteAsync(connect, 0, connect.Length);
+
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            Assert.Contains("200", reader.ReadLine());
+            Assert.Equal("", reader.ReadLine());
+
+            var request = Encoding.ASCII.GetBytes("GET /tunnel HTTP/1.1\r\nHost: t\r\n\r\n");
+            await stream.WriteAsync(request, 0, request.Length);
+            string line;
+            while ((line = reader.ReadLine()) != null && !line.Contains("GET /tunnel HTTP/1.1")) { }
+            Assert.NotNull(line);
+            GC.KeepAlive(handler);
+        }
+
+        [Fact]
+        public void SameServerAndCredentialsShareARelay()
+        {
+            var port = _servers.MicrosocksWithAuth.Port;
+            var first = Handler(port, user: "alice", password: "secret");
+            var second = Handler(port, user: "alice", password: "secret");
+            var other = Handler(port, user: "alice", password: "other");
+
+            Assert.Same(first.Proxy, second.Proxy);
+            Assert.NotSame(first.Proxy, other.Proxy);
+            GC.KeepAlive(first);
+            GC.KeepAlive(second);
+            GC.KeepAlive(other);
+        }
+
+        /// <summary>
+        /// Runs the action on a thread of its own, which leaves no stale reference to the handlers
+        /// it made on the test's stack.
+        /// </summary>
+        private static void OnOwnThread(Action action)
+        {
+            var thread = new Thread(() => action());
+            thread.Start();
+            thread.Join();
+        }
+
+        private static void CollectHandlers()
+        {
+            for (var i = 0; i < 3; i++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        }
+
+        [Fact]
+        public void FollowModeReleasesTheRelayOnlyWithTheLastHandler()
+        {
+            var kept = new HttpClientHandler[1];
+            var dropped = new WeakReference(null);
+            string echo = null;
+            // A user name of its own gives this test a relay of its own; microsocks needs none.
+            OnOwnThread(() => kept[0] = Handler(_servers.Microsocks.Port, user: "follow"));
+            OnOwnThread(() =>
+            {
+                var handler = Handler(_servers.Microsocks.Port, user: "follow");
+                dropped.Target = handler;
+                GetAsync(handler).GetAwaiter().GetResult();
+            });
+            CollectHandlers();
+            Assert.False(dropped.IsAlive);
+
+            // Microsocks connects out from 127.0.0.2, so that address proves the SOCKS server
+            // carried the request.
+            OnOwnThread(() => echo = GetAsync(kept[0]).GetAwaiter().GetResult());
+            Assert.StartsWith("127.0.0.2\n", echo);
+
+            var relay = (SocksWebProxy)kept[0].Proxy;
+            dropped.Target = kept[0];
+            kept[0] = null;
+            CollectHandlers();
+            Assert.False(dropped.IsAlive);
+            Assert.Throws<ObjectDisposedException>(() => relay.IsBypassed(new Uri("http://example.invalid/")));
+        }
+
+        [Fact]
+        public async Task AutoCleanupStopsAnIdleRelay()
+        {
+            var options = new SocksWebProxyOptions
+            {
+                EnableAutoCleanup = true,
+                IdleTimeout = TimeSpan.FromMilliseconds(200),
+                CleanupInterval = TimeSpan.FromMilliseconds(100)
+            };
+            var relay = SocksWebProxy.GetProxy("127.0.0.1", _servers.Microsocks.Port, username: "idle", options: options, handler: new HttpClientHandler());
+
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (DateTime.UtcNow < deadline && !IsDisposed(relay))
+            {
+                await Task.Delay(100);
+            }
+            Assert.True(IsDisposed(relay));
+        }
+
+        private static bool IsDisposed(SocksWebProxy relay)
+        {
+            try
+            {
+                relay.IsBypassed(new Uri("http://example.invalid/"));
+                return false;
+            }
+            catch (ObjectDisposedException)
+            {
+                return true;
+            }
+        }
+    }
+}
