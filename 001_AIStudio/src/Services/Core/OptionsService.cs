@@ -34,14 +34,22 @@ namespace AIStudio.Services.Core
             // on the next request.
             _headers = new Dictionary<string, Func<GeneralOptions, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase)
             {
-                ["OpenAI"] = options => new Dictionary<string, string>
+                ["OpenAI"] = options =>
                 {
-                    ["Authorization"] = $"Bearer {options.OpenAIApiKey}"
+                    var headers = new Dictionary<string, string>
+                    {
+                        ["Authorization"] = $"Bearer {options.OpenAIApiKey}"
+                    };
+                    if (!string.IsNullOrEmpty(options.OpenAIOrganizationId))
+                    {
+                        headers["OpenAI-Organization"] = options.OpenAIOrganizationId;
+                    }
+                    return headers;
                 },
                 ["Anthropic"] = options => new Dictionary<string, string>
                 {
                     ["x-api-key"] = options.AnthropicApiKey,
-                    ["anthropic-version"] = "2023-06-01"
+                    ["anthropic-version"] = options.AnthropicVersion
                 },
                 ["Google"] = options => new Dictionary<string, string>
                 {
@@ -93,7 +101,7 @@ namespace AIStudio.Services.Core
                 else
                 {
                     // HTTP 代理配置
-                    handler.Proxy = new WebProxy(_package.GeneralOptions.ProxyHost)
+                    handler.Proxy = new WebProxy(_package.GeneralOptions.ProxyHost, _package.GeneralOptions.ProxyPort)
                     {
                         Credentials = new NetworkCredential(
                             _package.GeneralOptions.ProxyUsername,

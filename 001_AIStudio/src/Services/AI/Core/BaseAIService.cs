@@ -89,6 +89,7 @@ namespace AIStudio.Services.AI.Core
                 // loop running without interruption.
                 await Task.Yield();
             }
+            await _logService.LogStreamEndAsync(provider);
         }
     }
 }

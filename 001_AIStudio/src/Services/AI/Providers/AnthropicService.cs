@@ -170,6 +170,7 @@ namespace AIStudio.Services.AI.Providers
                     }
                 }
             }
+            await _logService.LogStreamEndAsync(_provider);
         }
     }
 }

@@ -65,12 +65,12 @@ namespace AIStudio.Services.AI.Providers
             // dropped by the filter below.
             var systemMessage = request.Messages.FirstOrDefault(m => m.Role.ToLower() == "system");
 
-            // Convert messages to Google's format
+            // Convert messages to Google's format, which names the assistant's role "model"
             var messages = request.Messages
                 .Where(m => m.Role.ToLower() != "system")
                 .Select(m => new 
                 {
-                    role = m.Role.ToLower(),
+                    role = m.Role.ToLower() == "assistant" ? "model" : m.Role.ToLower(),
                     parts = new[] { new { text = m.Content } }
                 })
                 .ToArray();
@@ -240,6 +240,7 @@ namespace AIStudio.Services.AI.Providers
                     }
                 }
             }
+            await _logService.LogStreamEndAsync(_provider);
         }
     }
 }
