@@ -694,14 +694,14 @@ namespace AIStudio.Converters
         }
         
         /// <summary>
-        /// new Uri throws UriFormatException on relative or malformed URLs, so such a link aborts
-        /// the whole conversion.
+        /// Relative addresses are kept as relative URIs, which the click handler leaves unopened;
+        /// a malformed URL still throws UriFormatException and aborts the whole conversion.
         /// </summary>
         private Hyperlink CreateHyperlink(Inline content, string url, string tooltip)
         {
             var hyperlink = new Hyperlink(content)
             {
-                NavigateUri = new Uri(url),
+                NavigateUri = new Uri(url, UriKind.RelativeOrAbsolute),
                 ToolTip = string.IsNullOrEmpty(tooltip) ? url : $"{tooltip}\n{url}",
                 Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 122, 204)),
                 Cursor = Cursors.Hand

@@ -71,6 +71,7 @@ namespace AIStudio.ToolWindows
 
                     _viewModel = new AIChatViewModel(aiServiceFactory);
                     DataContext = _viewModel;
+                    SetupBindings();
                     
                     // Initialize ComboBoxes
                     InitializeProviderAndModelComboBoxes();
