@@ -111,6 +111,9 @@ public sealed class AIStudioPackage : AsyncPackage
         try
         {
             await base.InitializeAsync(cancellationToken, progress);
+            // Offered as a service, as [ProvideService] declares, so the options pages can reach
+            // the package through GetService.
+            AddService(typeof(AIStudioPackage), (container, token, type) => Task.FromResult<object>(this), true);
             // Later steps create the output pane and command handlers, which need the UI thread.
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 

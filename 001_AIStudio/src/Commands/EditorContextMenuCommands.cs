@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio;
@@ -440,18 +441,22 @@ namespace AIStudio.Commands
                 {
                     int streamProgress = 0;
                     var lastUpdateTime = DateTime.Now;
+                    var pendingText = new StringBuilder();
                     await aiService.StreamChatAsync(request,
                         async chunk =>
                         {
+                            pendingText.Append(chunk);
                             var now = DateTime.Now;
-                            // Chunks that arrive less than 16 ms after the last written one are
-                            // dropped rather than queued, so a fast stream can skip text in the
-                            // editor. lastUpdateTime only moves when a chunk is written, which
-                            // caps the rate at about 60 writes per second.
+                            // Chunks that arrive less than 16 ms after the last write are held
+                            // back and written with the next one, so no text is lost.
+                            // lastUpdateTime only moves when text is written, which caps the rate
+                            // at about 60 writes per second.
                             if ((now - lastUpdateTime).TotalMilliseconds >= 16) // 约60FPS的更新频率
                             {
+                                var text = pendingText.ToString();
+                                pendingText.Clear();
                                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                                await _editorService.AppendToStreamingOutputAsync(chunk);
+                                await _editorService.AppendToStreamingOutputAsync(text);
                                 // The progress value wraps instead of tracking real progress: 0,
                                 // 5, ..., 95, then back to 0 on the twentieth write.
                                 streamProgress = (streamProgress + 5) % 100;
@@ -461,6 +466,13 @@ namespace AIStudio.Commands
                             }
                         },
                         _cancellationTokenSource.Token);
+
+                    // Writes what the last held-back chunks left.
+                    if (pendingText.Length > 0)
+                    {
+                        await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                        await _editorService.AppendToStreamingOutputAsync(pendingText.ToString());
+                    }
                 }
                 else
                 {

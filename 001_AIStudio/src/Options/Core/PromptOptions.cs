@@ -156,6 +156,9 @@ namespace AIStudio.Options.Core
                     _control = new MenuItemsEditorControl();
                     _control.LoadMenuItems(_menuItems);
                     _control.LoadSharedConfig(_sharedConfig);
+                    // Set after loading, so that loading saves nothing; from here on every edit
+                    // in the page is saved.
+                    _control.SetParentPage(this);
                 }
                 return _control;
             }
