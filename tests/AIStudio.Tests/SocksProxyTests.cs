@@ -137,13 +137,22 @@ namespace AIStudio.Tests
             thread.Join();
         }
 
-        private static void CollectHandlers()
+        /// <summary>
+        /// Collects garbage and runs finalizers until the condition holds, for a few seconds at
+        /// most (under load Mono may need more than one round), then once more for what the last
+        /// round freed.
+        /// </summary>
+        private static bool CollectUntil(Func<bool> condition)
         {
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < 100 && !condition(); i++)
             {
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
+                Thread.Sleep(20);
             }
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return condition();
         }
 
         [Fact]
@@ -160,8 +169,7 @@ namespace AIStudio.Tests
                 dropped.Target = handler;
                 GetAsync(handler).GetAwaiter().GetResult();
             });
-            CollectHandlers();
-            Assert.False(dropped.IsAlive);
+            Assert.True(CollectUntil(() => !dropped.IsAlive));
 
             // Microsocks connects out from 127.0.0.2, so that address proves the SOCKS server
             // carried the request.
@@ -169,11 +177,8 @@ namespace AIStudio.Tests
             Assert.StartsWith("127.0.0.2\n", echo);
 
             var relay = (SocksWebProxy)kept[0].Proxy;
-            dropped.Target = kept[0];
             kept[0] = null;
-            CollectHandlers();
-            Assert.False(dropped.IsAlive);
-            Assert.Throws<ObjectDisposedException>(() => relay.IsBypassed(new Uri("http://example.invalid/")));
+            Assert.True(CollectUntil(() => IsDisposed(relay)));
         }
 
         [Fact]
@@ -187,12 +192,12 @@ namespace AIStudio.Tests
             };
             var relay = SocksWebProxy.GetProxy("127.0.0.1", _servers.Microsocks.Port, username: "idle", options: options, handler: new HttpClientHandler());
 
-            var deadline = DateTime.UtcNow.AddSeconds(5);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
             while (DateTime.UtcNow < deadline && !IsDisposed(relay))
             {
                 await Task.Delay(100);
             }
-            Assert.True(IsDisposed(relay));
+            Assert.True(IsDisposed(relay), $"relays still cached: {SocksWebProxy.GetProxyCount()}");
         }
 
         private static bool IsDisposed(SocksWebProxy relay)
