@@ -28,7 +28,13 @@ namespace AIStudio.Tests
             Options.OpenAIApiKey = Options.AnthropicApiKey = Options.GoogleAIApiKey = "test-key";
         }
 
-        public void Dispose() => _api.Dispose();
+        public void Dispose()
+        {
+            _api.Dispose();
+            // Stops the SOCKS relays while the thread pool still runs; their own clean-up at
+            // process exit can wait forever under Mono.
+            IxteTor.SocksProxy.SocksWebProxy.CleanupAll();
+        }
 
         private AIServiceFactory Factory() => new AIServiceFactory(new OptionsService(_package), new LogService(_package));
 
@@ -179,7 +185,6 @@ namespace AIStudio.Tests
 
             Options.ProxyPassword = "pw";
             Assert.Equal("claude-3-opus-20240229 got 3 messages: what is 2+2?", await AskAsync("Anthropic", "claude-3-opus-20240229", true));
-            IxteTor.SocksProxy.SocksWebProxy.CleanupAll();
         }
 
         [Fact]
