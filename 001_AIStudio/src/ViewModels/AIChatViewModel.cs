@@ -16,7 +16,7 @@ namespace AIStudio.ViewModels
 {
     /// <summary>
     /// State and actions of the chat window. It uses plain async/await, so its continuations run
-    /// on the caller's thread, which for the window is the UI thread.
+    /// in the caller's context, which for the window is the UI thread.
     /// </summary>
     public class AIChatViewModel : INotifyPropertyChanged
     {
