@@ -97,7 +97,7 @@ namespace AIStudio.Stubs
 
             var model = (string)LastBody["model"];
             var messages = ((JArray)LastBody["messages"]).Select(m => ((string)m["role"], (string)m["content"])).ToList();
-            var reply = Reply(model, messages, "user");
+            var reply = Reply(model, messages);
 
             if ((bool?)LastBody["stream"] == true)
             {
@@ -131,7 +131,7 @@ namespace AIStudio.Stubs
 
             var model = (string)LastBody["model"];
             var messages = ((JArray)LastBody["messages"]).Select(m => ((string)m["role"], (string)m["content"])).ToList();
-            var reply = Reply(model, messages, "user");
+            var reply = Reply(model, messages);
 
             if ((bool?)LastBody["stream"] == true)
             {
@@ -171,7 +171,7 @@ namespace AIStudio.Stubs
 
             var segment = Uri.UnescapeDataString(path.Substring(path.LastIndexOf("/models/") + 8));
             var model = segment.Substring(0, segment.IndexOf(':'));
-            var reply = Reply(model, contents, "user");
+            var reply = Reply(model, contents);
             Func<string, string> candidate = text => Json(new
             {
                 candidates = new[] { new { content = new { parts = new[] { new { text } }, role = "model" }, finishReason = "STOP" } }
@@ -186,9 +186,9 @@ namespace AIStudio.Stubs
             Send(response, 200, JToken.Parse(candidate(reply)));
         }
 
-        private static string Reply(string model, List<(string Role, string Text)> messages, string userRole)
+        private static string Reply(string model, List<(string Role, string Text)> messages)
         {
-            var lastUser = messages.LastOrDefault(m => m.Role == userRole).Text;
+            var lastUser = messages.LastOrDefault(m => m.Role == "user").Text;
             return $"{model} got {messages.Count} messages: {lastUser}";
         }
 
