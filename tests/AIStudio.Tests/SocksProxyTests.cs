@@ -156,27 +156,28 @@ namespace AIStudio.Tests
         }
 
         [Fact]
-        public void FollowModeReleasesTheRelayOnlyWithTheLastHandler()
+        public async Task FollowModeReleasesTheRelayOnlyWithTheLastHandler()
         {
+            // The tracked handlers are made and dropped on threads of their own and never send a
+            // request: under Mono a thread that ran one (a thread-pool thread, say) can keep its
+            // handler reachable. Requests go through a plain handler pointed at the relay.
             var kept = new HttpClientHandler[1];
             var dropped = new WeakReference(null);
-            string echo = null;
+            SocksWebProxy relay = null;
             // A user name of its own gives this test a relay of its own; microsocks needs none.
             OnOwnThread(() => kept[0] = Handler(_servers.Microsocks.Port, user: "follow"));
             OnOwnThread(() =>
             {
                 var handler = Handler(_servers.Microsocks.Port, user: "follow");
                 dropped.Target = handler;
-                GetAsync(handler).GetAwaiter().GetResult();
+                relay = (SocksWebProxy)handler.Proxy;
             });
             Assert.True(CollectUntil(() => !dropped.IsAlive));
 
             // Microsocks connects out from 127.0.0.2, so that address proves the SOCKS server
             // carried the request.
-            OnOwnThread(() => echo = GetAsync(kept[0]).GetAwaiter().GetResult());
-            Assert.StartsWith("127.0.0.2\n", echo);
+            Assert.StartsWith("127.0.0.2\n", await GetAsync(new HttpClientHandler { Proxy = relay }));
 
-            var relay = (SocksWebProxy)kept[0].Proxy;
             kept[0] = null;
             Assert.True(CollectUntil(() => IsDisposed(relay)));
         }
