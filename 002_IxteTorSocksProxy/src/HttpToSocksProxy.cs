@@ -1,5 +1,6 @@
 using IxteTor.SocksProxy;
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -139,12 +140,19 @@ namespace IxteTor.SocksProxy
                         }
                         else
                         {
-                            // HTTP 请求
-                            await socksStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
+                            // HTTP 请求: the tunnel leads to this request's host alone, so the
+                            // request asks the server to close the connection after its response,
+                            // and the client sends a later request, for any host, on a new one.
+                            var lineEnd = Array.IndexOf(buffer, (byte)'\n', 0, bytesRead) + 1;
+                            var close = Encoding.ASCII.GetBytes("Connection: close\r\n");
+                            await socksStream.WriteAsync(buffer, 0, lineEnd, cancellationToken);
+                            await socksStream.WriteAsync(close, 0, close.Length, cancellationToken);
+                            await socksStream.WriteAsync(buffer, lineEnd, bytesRead - lineEnd, cancellationToken);
                         }
 
-                        // 双向数据转发
-                        await Task.WhenAll(
+                        // 双向数据转发: when either side closes, the tunnel ends and both
+                        // connections are closed.
+                        await Task.WhenAny(
                             ForwardDataAsync(stream, socksStream, cancellationToken),
                             ForwardDataAsync(socksStream, stream, cancellationToken)
                         );
@@ -177,7 +185,7 @@ namespace IxteTor.SocksProxy
 
             // 读取服务器响应
             var response = new byte[2];
-            await stream.ReadAsync(response, 0, 2, cancellationToken);
+            await ReadExactlyAsync(stream, response, 2, cancellationToken);
 
             // 如果服务器选择用户名/密码认证
             if (response[1] == 0x02 && !string.IsNullOrEmpty(_username))
@@ -197,7 +205,7 @@ namespace IxteTor.SocksProxy
                 await stream.WriteAsync(authReq, 0, authReq.Length, cancellationToken);
 
                 var authResponse = new byte[2];
-                await stream.ReadAsync(authResponse, 0, 2, cancellationToken);
+                await ReadExactlyAsync(stream, authResponse, 2, cancellationToken);
 
                 if (authResponse[1] != 0x00)
                 {
@@ -229,14 +237,24 @@ namespace IxteTor.SocksProxy
 
             await stream.WriteAsync(request, 0, request.Length, cancellationToken);
 
-            // 读取服务器响应
-            var response = new byte[10];
-            await stream.ReadAsync(response, 0, response.Length, cancellationToken);
+            // 读取服务器响应: version, reply code, reserved and address type first.
+            var response = new byte[4];
+            await ReadExactlyAsync(stream, response, response.Length, cancellationToken);
 
             if (response[1] != 0x00)
             {
                 throw new Exception($"SOCKS5连接失败，错误代码: {response[1]}");
             }
+
+            // The bound address is read and dropped, so no byte of the reply reaches the tunnel:
+            // IPv4 4 bytes, IPv6 16, a domain its length byte and the name; then 2 port bytes.
+            var addressLength = response[3] == 0x04 ? 16 : 4;
+            if (response[3] == 0x03)
+            {
+                await ReadExactlyAsync(stream, response, 1, cancellationToken);
+                addressLength = response[0];
+            }
+            await ReadExactlyAsync(stream, new byte[addressLength + 2], addressLength + 2, cancellationToken);
         }
 
         private async Task Socks4ConnectAsync(NetworkStream stream, string host, int port, bool useSocks4a, CancellationToken cancellationToken)
@@ -266,8 +284,10 @@ namespace IxteTor.SocksProxy
             }
             else
             {
-                // 解析IP地址
-                var ipAddress = (await Dns.GetHostAddressesAsync(host))[0];
+                // 解析IP地址: the first IPv4 one, since the field holds four bytes.
+                var ipAddress = (await Dns.GetHostAddressesAsync(host))
+                    .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
+                    ?? throw new Exception($"SOCKS4需要IPv4地址: {host}");
                 addrBytes = ipAddress.GetAddressBytes();
             }
 
@@ -304,13 +324,29 @@ namespace IxteTor.SocksProxy
 
             // 读取响应
             var response = new byte[8];
-            await stream.ReadAsync(response, 0, response.Length, cancellationToken);
+            await ReadExactlyAsync(stream, response, response.Length, cancellationToken);
 
             // 检查响应状态
             // VN=0, CD=91(拒绝), 92(无法连接目标), 93(用户ID错误)
             if (response[1] != 0x5A)
             {
                 throw new Exception($"SOCKS4{(useSocks4a ? "a" : "")}连接失败，错误代码: {response[1]}");
+            }
+        }
+
+        /// <summary>
+        /// Reads exactly count bytes into the start of buffer, since a reply may arrive in parts;
+        /// a connection closed before then throws.
+        /// </summary>
+        private static async Task ReadExactlyAsync(NetworkStream stream, byte[] buffer, int count, CancellationToken cancellationToken)
+        {
+            for (int offset = 0, read; offset < count; offset += read)
+            {
+                read = await stream.ReadAsync(buffer, offset, count - offset, cancellationToken);
+                if (read == 0)
+                {
+                    throw new Exception("SOCKS服务器关闭了连接");
+                }
             }
         }
 

@@ -59,12 +59,11 @@ namespace IxteTor.SocksProxy
         {
             string key = GetCacheKey(host, port, version, username, password);
 
-            // The lock keeps a tracker's finalizer from releasing a relay between the lookup and
-            // the registration of a new handler.
+            // The lock keeps a tracker's finalizer or the idle sweep from releasing a relay between
+            // the lookup and its use by the caller; it also lets only one factory run at a time,
+            // so no relay is started that is never stored.
             lock (_trackerLock)
             {
-                // The factory may run more than once under contention; a relay it creates that
-                // loses the race is started but never stored or stopped.
                 var proxy = _proxyCache.GetOrAdd(key, _ =>
                 {
                     var newProxy = new SocksWebProxy(host, port, version, username, password,
@@ -87,6 +86,8 @@ namespace IxteTor.SocksProxy
                     _handlerTrackers.GetValue(handler, h => new HandlerTracker(proxy, key));
                 }
 
+                // Handing out a relay counts as use, so the idle sweep does not stop it now.
+                proxy.UpdateLastUsedTime();
                 return proxy;
             }
         }
@@ -128,24 +129,28 @@ namespace IxteTor.SocksProxy
 
         private static void CleanupUnusedProxies()
         {
-            var now = DateTime.UtcNow;
-            foreach (var kvp in _proxyCache.ToList())
+            // Under the lock GetProxy holds, no relay is handed out or added during the sweep.
+            lock (_trackerLock)
             {
-                var proxy = kvp.Value;
-                if (proxy._options.EnableAutoCleanup &&
-                    (now - proxy._lastUsedTime) > proxy._options.IdleTimeout)
+                var now = DateTime.UtcNow;
+                foreach (var kvp in _proxyCache.ToList())
                 {
-                    if (_proxyCache.TryRemove(kvp.Key, out var oldProxy))
+                    var proxy = kvp.Value;
+                    if (proxy._options.EnableAutoCleanup &&
+                        (now - proxy._lastUsedTime) > proxy._options.IdleTimeout)
                     {
-                        oldProxy.Dispose();
+                        if (_proxyCache.TryRemove(kvp.Key, out var oldProxy))
+                        {
+                            oldProxy.Dispose();
+                        }
                     }
                 }
-            }
 
-            // The timer stops once nothing is cached; the next auto cleanup relay restarts it.
-            if (_proxyCache.IsEmpty)
-            {
-                StopCleanup();
+                // The timer stops once nothing is cached; the next auto cleanup relay restarts it.
+                if (_proxyCache.IsEmpty)
+                {
+                    StopCleanup();
+                }
             }
         }
 

@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AIStudio.Stubs;
 using AIStudio.Tests.Support;
 using IxteTor.SocksProxy;
 using Xunit;
@@ -74,6 +76,70 @@ namespace AIStudio.Tests
             var requestLine = echo.Split('\n')[1];
             Assert.StartsWith("GET ", requestLine);
             Assert.Contains("/path?x=1 HTTP/1.1", requestLine);
+        }
+
+        [Fact]
+        public async Task Socks5ReplyWithAnIPv6AddressInPartsLeavesTheTunnelIntact()
+        {
+            using var socks = new Ipv6ReplySocksServer();
+
+            var echo = await GetAsync(Handler(socks.Port), path: "/v6");
+
+            Assert.StartsWith("127.0.0.1\n", echo);
+            Assert.Contains("/v6 HTTP/1.1", echo.Split('\n')[1]);
+        }
+
+        [Fact]
+        public void AKeptAliveRelayConnectionCarriesNoRequestToAnotherHost()
+        {
+            // The API stand-in keeps a connection open after a 404 unless the request asks it to
+            // close.
+            using var api = new ProviderApiServer();
+            var relay = Handler(_servers.Microsocks.Port).Proxy.GetProxy(new Uri("http://example.invalid/"));
+            var client = new TcpClient(relay.Host, relay.Port);
+            try
+            {
+                // Like HttpClient, the next request goes on the same connection unless the
+                // response closes it.
+                if (Exchange(client, "POST", api.BaseUrl + "none").Contains("Connection: close"))
+                {
+                    client.Dispose();
+                    client = new TcpClient(relay.Host, relay.Port);
+                }
+                var second = Exchange(client, "GET", $"http://127.0.0.1:{_servers.Target.Port}/second");
+
+                Assert.StartsWith("HTTP/1.1 200", second);
+                Assert.Contains("/second HTTP/1.1", second);
+            }
+            finally
+            {
+                client.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Sends a request with an empty JSON body and reads the response's head and its
+        /// Content-Length body.
+        /// </summary>
+        private static string Exchange(TcpClient client, string method, string url)
+        {
+            var stream = client.GetStream();
+            stream.ReadTimeout = 10000;
+            var request = Encoding.ASCII.GetBytes($"{method} {url} HTTP/1.1\r\nHost: {new Uri(url).Authority}\r\nContent-Length: 2\r\n\r\n{{}}");
+            stream.Write(request, 0, request.Length);
+
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            var head = new StringBuilder();
+            for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+            {
+                head.Append(line).Append('\n');
+            }
+            var length = head.ToString().Split('\n')
+                .Where(h => h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                .Select(h => int.Parse(h.Substring(15).Trim())).Single();
+            var body = new char[length];
+            reader.ReadBlock(body, 0, length);
+            return head + new string(body);
         }
 
         [Fact]
