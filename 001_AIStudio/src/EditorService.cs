@@ -95,9 +95,10 @@ public class EditorService
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
+            // Cleared first, so a document whose selection is not a TextSelection prepares
+            // nothing and later inserts do nothing, instead of writing at an earlier position.
+            _insertionPoint = null;
             _selection = _dte.ActiveDocument.Selection as TextSelection;
-            // A document whose selection is not a TextSelection leaves the previous state
-            // untouched and prepares nothing.
             if (_selection == null) return;
 
             _currentMode = menuItem.OutputMode;
@@ -146,9 +147,10 @@ public class EditorService
             case OutputPosition.Above:
                 // Works on a copy so the stored start point is not moved; the line above is
                 // checked and, when it holds text, a new line is opened after it to keep that line
-                // intact.
+                // intact. On the first line, where there is no line above, an empty one is opened.
                 var aboveAnchor = _preparedStartPoint.CreateEditPoint();
                 aboveAnchor.StartOfLine();
+                if (aboveAnchor.Line == 1) aboveAnchor.Insert(Environment.NewLine);
                 aboveAnchor.LineUp(1);
 
                 // Check if the line above is empty
@@ -213,6 +215,7 @@ public class EditorService
             case OutputPosition.Above:
                 var aboveAnchor = _preparedStartPoint.CreateEditPoint();
                 aboveAnchor.StartOfLine();
+                if (aboveAnchor.Line == 1) aboveAnchor.Insert(Environment.NewLine);
                 aboveAnchor.LineUp(1);
 
                 // Check if the line above is empty
@@ -249,12 +252,13 @@ public class EditorService
 
     /// <summary>
     /// The insertion point is the stored start point itself, not a copy, so it stays where the
-    /// deleted text began.
+    /// deleted text began. An empty selection deletes nothing; Delete would remove the character
+    /// after the caret.
     /// </summary>
     private void PrepareReplace()
     {
         _insertionPoint = _preparedStartPoint;
-        _selection.Delete(1);
+        if (!_selection.IsEmpty) _selection.Delete(1);
     }
 
 

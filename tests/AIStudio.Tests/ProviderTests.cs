@@ -202,6 +202,11 @@ namespace AIStudio.Tests
                 Assert.False(AIProviderConfig.IsValidModel("OpenAI", "gpt-4o"));
                 Assert.False(AIProviderConfig.IsValidProvider("Mistral"));
                 Assert.Throws<ArgumentException>(() => AIProviderConfig.GetModels("Mistral"));
+
+                // Given the package instead, the options are looked up on first use.
+                AIProviderConfig.Initialize((GeneralOptions)null);
+                AIProviderConfig.Initialize(_package);
+                Assert.Equal(new[] { "a-model", "b-model" }, AIProviderConfig.GetModels("OpenAI"));
             }
             finally
             {

@@ -335,20 +335,15 @@ namespace AIStudio.Converters
                     Padding = new Thickness(6, 0, 0, 0)
                 };
 
-                // Each item's child blocks, including nested lists, are converted through the
-                // general block mapper and appended in order.
+                // Each item's child blocks are converted through the general block mapper and
+                // appended in order; a nested list is built once, one level deeper.
                 foreach (var block in item)
                 {
-                    var flowBlock = ConvertMarkdownBlockToFlowDocument(block);
+                    var flowBlock = block is ListBlock nestedMarkdownList
+                        ? CreateList(nestedMarkdownList, depth + 1)
+                        : ConvertMarkdownBlockToFlowDocument(block);
                     if (flowBlock != null)
                     {
-                        if (flowBlock is System.Windows.Documents.List nestedList)
-                        {
-                            if (block is ListBlock nestedMarkdownList)
-                            {
-                                var actualNestedList = (System.Windows.Documents.List)CreateList(nestedMarkdownList, depth + 1);
-                            }
-                        }
                         listItem.Blocks.Add(flowBlock);
                     }
                 }
@@ -506,8 +501,9 @@ namespace AIStudio.Converters
         }
 
         /// <summary>
-        /// Maps one Markdig inline to a WPF inline; unsupported kinds, such as line breaks,
-        /// autolinks or HTML, return null and are omitted.
+        /// Maps one Markdig inline to a WPF inline; a soft line break becomes a space and a hard
+        /// one a line break. Unsupported kinds, such as autolinks or HTML, return null and are
+        /// omitted.
         /// </summary>
         private Inline ConvertMarkdownInline(Markdig.Syntax.Inlines.Inline inline)
         {
@@ -540,9 +536,21 @@ namespace AIStudio.Converters
                         }
                     }
 
-                    // Two delimiters make bold and one makes italic; three or more leave the text
-                    // plain.
-                    if (emphasis.DelimiterCount == 2)
+                    // The extra delimiters keep their own meaning: "~~" strikes through, "~"
+                    // and "^" make subscript and superscript, "==" marks and "++" inserts. With
+                    // "*" or "_", two delimiters make bold and one makes italic; three or more
+                    // leave the text plain.
+                    if (emphasis.DelimiterChar == '~' && emphasis.DelimiterCount == 2)
+                        span.TextDecorations = TextDecorations.Strikethrough;
+                    else if (emphasis.DelimiterChar == '~')
+                        span.BaselineAlignment = BaselineAlignment.Subscript;
+                    else if (emphasis.DelimiterChar == '^')
+                        span.BaselineAlignment = BaselineAlignment.Superscript;
+                    else if (emphasis.DelimiterChar == '=')
+                        span.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(100, 255, 215, 0));
+                    else if (emphasis.DelimiterChar == '+')
+                        span.TextDecorations = TextDecorations.Underline;
+                    else if (emphasis.DelimiterCount == 2)
                         span.FontWeight = FontWeights.Bold;
                     else if (emphasis.DelimiterCount == 1)
                         span.FontStyle = FontStyles.Italic;
@@ -616,6 +624,9 @@ namespace AIStudio.Converters
                         FontFamily = new FontFamily("Cascadia Code, Consolas, Courier New"),
                         Background = new SolidColorBrush(mediaBgColor)
                     };
+
+                case LineBreakInline lineBreak:
+                    return lineBreak.IsHard ? new LineBreak() : new Run(" ");
                     
                 default:
                     return null;

@@ -96,9 +96,8 @@ namespace AIStudio.Models
         {
             // Options are not read here; GetOptions fetches them from the package on first use.
             _package = package;
-            // This sets the flag, so the lazy branch in GetOptions is skipped and _options stays
-            // as it was before.
-            _initializationAttempted = true;
+            // Clearing the flag lets the lazy branch in GetOptions run once.
+            _initializationAttempted = false;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell;
 
@@ -14,6 +15,16 @@ namespace AIStudio.ToolWindows
         {
             Caption = "AI Chat";
             Content = new AIChatWindowControl(package);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // The control leaves the static configuration event, which would keep it alive.
+            if (disposing)
+            {
+                (Content as IDisposable)?.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }

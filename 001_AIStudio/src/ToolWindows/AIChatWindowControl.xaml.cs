@@ -24,7 +24,7 @@ using System.Runtime.InteropServices;
 
 namespace AIStudio.ToolWindows
 {
-    public partial class AIChatWindowControl : UserControl
+    public partial class AIChatWindowControl : UserControl, IDisposable
     {
         private bool _isConfigOpen;
         private readonly AIStudioPackage _package;
@@ -169,14 +169,17 @@ namespace AIStudio.ToolWindows
                 }
             }
 
-            // Handle model selection change
-            ModelComboBox.SelectionChanged += (sender, e) =>
+            // Handle model selection change; removed first, so repeated calls keep one handler.
+            ModelComboBox.SelectionChanged -= ModelComboBox_SelectionChanged;
+            ModelComboBox.SelectionChanged += ModelComboBox_SelectionChanged;
+        }
+
+        private void ModelComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ModelComboBox.SelectedItem is ComboBoxItem selectedItem)
             {
-                if (ModelComboBox.SelectedItem is ComboBoxItem selectedItem)
-                {
-                    _viewModel.SelectedModel = selectedItem.Content.ToString();
-                }
-            };
+                _viewModel.SelectedModel = selectedItem.Content.ToString();
+            }
         }
         
         private void LoadChatHistory(ChatHistoryItem chatItem)
@@ -219,7 +222,8 @@ namespace AIStudio.ToolWindows
             }
             catch (Exception ex)
             {
-                
+                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                ShowError("Failed to load the chat history", ex);
             }
         }
 
@@ -301,6 +305,21 @@ namespace AIStudio.ToolWindows
             }
         }
 
+        /// <summary>
+        /// Tells the user that an action failed, in the same box as a failed copy; must run on the
+        /// UI thread.
+        /// </summary>
+        private static void ShowError(string action, Exception ex)
+        {
+            Microsoft.VisualStudio.Shell.VsShellUtilities.ShowMessageBox(
+                ServiceProvider.GlobalProvider,
+                $"{action}: {ex.Message}",
+                "Error",
+                OLEMSGICON.OLEMSGICON_CRITICAL,
+                OLEMSGBUTTON.OLEMSGBUTTON_OK,
+                OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
+        }
+
         private async void RegenerateMessage_Click(object sender, RoutedEventArgs e)
         {
             // Regeneration is ignored while a reply is being produced, so two requests never run
@@ -315,7 +334,12 @@ namespace AIStudio.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    
+                    // Shown as a reply in the chat, as a failed send is.
+                    _viewModel.Messages.Add(new ChatMessageViewModel
+                    {
+                        Message = $"Error: {ex.Message}",
+                        IsUser = false
+                    });
                 }
             }
         }
@@ -332,7 +356,7 @@ namespace AIStudio.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    
+                    ShowError("Failed to delete the message", ex);
                 }
             }
         }
@@ -394,7 +418,8 @@ namespace AIStudio.ToolWindows
                             }
                             catch (Exception ex)
                             {
-                                
+                                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                                ShowError("Failed to save the chat settings", ex);
                             }
                         }));
                     }
@@ -407,6 +432,7 @@ namespace AIStudio.ToolWindows
             }
             catch (Exception ex)
             {
+                ShowError("Failed to save the chat settings", ex);
 
                 // Still close the panel even if saving fails
                 _isConfigOpen = false;
@@ -540,7 +566,7 @@ namespace AIStudio.ToolWindows
             }
             catch (Exception ex)
             {
-                
+                ShowError("Failed to apply the chat settings", ex);
             }
         }
 
@@ -589,7 +615,10 @@ namespace AIStudio.ToolWindows
             }
             catch (Exception ex)
             {
-                
+                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                ShowError("Failed to load the chat settings", ex);
+                // The defaults, which ChatConfig's own values match, still apply.
+                LoadConfig(new ChatConfig());
             }
         }
 
@@ -795,7 +824,7 @@ namespace AIStudio.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    
+                    ShowError("Failed to open the chat", ex);
                 }
             }
         }
@@ -934,7 +963,7 @@ namespace AIStudio.ToolWindows
             }
             catch (Exception ex)
             {
-                
+                ShowError("Failed to delete the chat", ex);
             }
         }
 
@@ -983,6 +1012,15 @@ namespace AIStudio.ToolWindows
                     }
                 }
             }).Task);
+        }
+
+        /// <summary>
+        /// The static event holds the control while subscribed, so the finalizer cannot run
+        /// before this; the tool window calls it when it is disposed.
+        /// </summary>
+        public void Dispose()
+        {
+            AIProviderConfig.ConfigurationChanged -= AIProviderConfig_ConfigurationChanged;
         }
 
         ~AIChatWindowControl()
