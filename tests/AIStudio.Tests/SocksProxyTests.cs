@@ -95,7 +95,8 @@ namespace AIStudio.Tests
             // The API stand-in keeps a connection open after a 404 unless the request asks it to
             // close.
             using var api = new ProviderApiServer();
-            var relay = Handler(_servers.Microsocks.Port).Proxy.GetProxy(new Uri("http://example.invalid/"));
+            var handler = Handler(_servers.Microsocks.Port);
+            var relay = handler.Proxy.GetProxy(new Uri("http://example.invalid/"));
             var client = new TcpClient(relay.Host, relay.Port);
             try
             {
@@ -114,6 +115,7 @@ namespace AIStudio.Tests
             finally
             {
                 client.Dispose();
+                GC.KeepAlive(handler);
             }
         }
 
