@@ -150,9 +150,8 @@ namespace IxteTor.SocksProxy
                             await socksStream.WriteAsync(buffer, lineEnd, bytesRead - lineEnd, cancellationToken);
                         }
 
-                        // 双向数据转发: when either side closes, the tunnel ends and both
-                        // connections are closed.
-                        await Task.WhenAny(
+                        // 双向数据转发
+                        await Task.WhenAll(
                             ForwardDataAsync(stream, socksStream, cancellationToken),
                             ForwardDataAsync(socksStream, stream, cancellationToken)
                         );
