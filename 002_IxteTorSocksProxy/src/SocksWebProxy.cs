@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -129,8 +130,12 @@ namespace IxteTor.SocksProxy
 
         private static void CleanupUnusedProxies()
         {
-            // Under the lock GetProxy holds, no relay is handed out or added during the sweep.
-            lock (_trackerLock)
+            // Relays are picked and removed under the lock GetProxy holds, so none is handed out
+            // or added meanwhile; a round that finds the lock taken is left to the next tick, and
+            // the removed relays are stopped after the lock is released.
+            if (!Monitor.TryEnter(_trackerLock)) return;
+            var removed = new List<SocksWebProxy>();
+            try
             {
                 var now = DateTime.UtcNow;
                 foreach (var kvp in _proxyCache.ToList())
@@ -141,7 +146,7 @@ namespace IxteTor.SocksProxy
                     {
                         if (_proxyCache.TryRemove(kvp.Key, out var oldProxy))
                         {
-                            oldProxy.Dispose();
+                            removed.Add(oldProxy);
                         }
                     }
                 }
@@ -152,6 +157,11 @@ namespace IxteTor.SocksProxy
                     StopCleanup();
                 }
             }
+            finally
+            {
+                Monitor.Exit(_trackerLock);
+            }
+            removed.ForEach(proxy => proxy.Dispose());
         }
 
         private static string GetCacheKey(string host, int port, SocksVersion version, string username, string password)
