@@ -10,31 +10,9 @@ namespace AIStudio.Tests.Support
     /// A loopback HTTP target that answers every request with the caller's address on the first
     /// line and then the request exactly as it arrived.
     /// </summary>
-    public sealed class EchoHttpServer : IDisposable
+    public sealed class EchoHttpServer : LoopbackTcpServer
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-
-        public int Port { get; }
-
-        public EchoHttpServer()
-        {
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = AcceptAsync();
-        }
-
-        private async Task AcceptAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = ServeAsync(client);
-            }
-        }
-
-        private static async Task ServeAsync(TcpClient client)
+        protected override async Task ServeAsync(TcpClient client)
         {
             using (client)
             {
@@ -68,7 +46,5 @@ namespace AIStudio.Tests.Support
                 }
             }
         }
-
-        public void Dispose() => _listener.Stop();
     }
 }

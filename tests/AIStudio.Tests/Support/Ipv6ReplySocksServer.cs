@@ -11,31 +11,9 @@ namespace AIStudio.Tests.Support
     /// outgoing side is IPv6 does: the reply carries a 16-byte bound address, and it is sent in
     /// two parts. It then carries bytes both ways.
     /// </summary>
-    public sealed class Ipv6ReplySocksServer : IDisposable
+    public sealed class Ipv6ReplySocksServer : LoopbackTcpServer
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-
-        public int Port { get; }
-
-        public Ipv6ReplySocksServer()
-        {
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = AcceptAsync();
-        }
-
-        private async Task AcceptAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = ServeAsync(client);
-            }
-        }
-
-        private static async Task ServeAsync(TcpClient client)
+        protected override async Task ServeAsync(TcpClient client)
         {
             using (client)
             using (var target = new TcpClient())
@@ -78,7 +56,5 @@ namespace AIStudio.Tests.Support
                     throw new InvalidOperationException("closed");
             }
         }
-
-        public void Dispose() => _listener.Stop();
     }
 }
