@@ -294,20 +294,13 @@ namespace AIStudio.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    Microsoft.VisualStudio.Shell.VsShellUtilities.ShowMessageBox(
-                        ServiceProvider.GlobalProvider,
-                        $"Failed to copy message: {ex.Message}",
-                        "Error",
-                        OLEMSGICON.OLEMSGICON_CRITICAL,
-                        OLEMSGBUTTON.OLEMSGBUTTON_OK,
-                        OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
+                    ShowError("Failed to copy message", ex);
                 }
             }
         }
 
         /// <summary>
-        /// Tells the user that an action failed, in the same box as a failed copy; must run on the
-        /// UI thread.
+        /// Tells the user in a message box that an action failed; must run on the UI thread.
         /// </summary>
         private static void ShowError(string action, Exception ex)
         {
