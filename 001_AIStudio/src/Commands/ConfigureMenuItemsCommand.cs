@@ -28,9 +28,9 @@ namespace AIStudio.Commands
             // Without a command service the command is quietly not registered.
             if (commandService == null) return;
 
-            // The ID must match the command set and 0x2100 entry in the package command table, or
-            // the menu item stays inert.
-            var menuCommandID = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, 0x2100);
+            // The ID must match the command set and ConfigureMenuItemsCommandId entry in the
+            // package command table, or the menu item stays inert.
+            var menuCommandID = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, PackageIds.ConfigureMenuItemsCommandId);
             var menuItem = new MenuCommand(
                 (s, e) => Execute(package),
                 menuCommandID

@@ -33,9 +33,6 @@ namespace AIStudio.Commands
         private OleMenuCommand _sendToChatCommand;
         private EditorService _editorService;
         private readonly List<MenuCommand> _menuCommands = new List<MenuCommand>();
-        
-        // 命令ID起始值，避免与VSCT中定义的ID冲突
-        private const int DynamicCommandIdStart = 0x2000; // 使用8192作为起始ID
 
         public EditorContextMenuCommands(AsyncPackage package, OleMenuCommandService commandService, AIServiceFactory aiServiceFactory)
         {
@@ -58,7 +55,7 @@ namespace AIStudio.Commands
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             
-            var cancelCommandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, 0x0400);
+            var cancelCommandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, PackageIds.CancelGenerationCommandId);
             _cancelCommand = new OleMenuCommand((s, e) =>
             {
                 _cancellationTokenSource?.Cancel();
@@ -78,7 +75,7 @@ namespace AIStudio.Commands
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             
-            var sendToChatCommandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, 0x0500);
+            var sendToChatCommandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, PackageIds.SendToChatCommandId);
             _sendToChatCommand = new OleMenuCommand((s, e) =>
             {
                 ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
@@ -154,7 +151,7 @@ namespace AIStudio.Commands
                 // IDs are given out by position among the enabled items. After the menu items
                 // change, the same item can get a different ID, and the IDs start at 0x2000 so
                 // they stay above the fixed 0x0400 and 0x0500 commands.
-                var commandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, DynamicCommandIdStart + commandIndex);
+                var commandId = new CommandID(PackageGuids.guidAIStudioPackageCmdSet, PackageIds.DynamicCommandIdStart + commandIndex);
                 var command = new OleMenuCommand((s, e) =>
                 {
                     ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
