@@ -19,7 +19,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EnvDTE;
 using EnvDTE80;
-using static System.Collections.Specialized.BitVector32;
 
 /// <summary>
 /// The package GUID must match PackageGuidString and the command set GUID must match the menu
@@ -88,7 +87,7 @@ public sealed class AIStudioPackage : AsyncPackage
                     if (_generalOptions != null)
                     {
                         // Reinitialize AIProviderConfig when options change
-                        ((INotifyPropertyChanged)_generalOptions).PropertyChanged += (s, e) =>
+                        _generalOptions.PropertyChanged += (s, e) =>
                         {
                             AIProviderConfig.Initialize(_generalOptions);
                         };
