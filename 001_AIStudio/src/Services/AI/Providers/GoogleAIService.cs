@@ -95,7 +95,7 @@ namespace AIStudio.Services.AI.Providers
 
             var baseUrl = _options.GetApiBaseUrl(_provider);
             // Falls back to a fixed model name when the request leaves Model null.
-            var endpoint = request.Model ?? "gemini-1.5-pro"; // Use the model from request or default
+            var model = request.Model ?? "gemini-1.5-pro"; // Use the model from request or default
             var headers = _options.GetHeaders(_provider);
             var authHeader = headers.FirstOrDefault(h => h.Key.Equals("Authorization", StringComparison.OrdinalIgnoreCase));
             var apiKey = authHeader.Value;
@@ -104,7 +104,7 @@ namespace AIStudio.Services.AI.Providers
             
             // The key travels as a query parameter, not a header, so the Authorization value was
             // pulled out of the headers above; with no such header the URL ends in an empty key.
-            var requestUrl = $"{baseUrl}models/{endpoint}:{(stream ? "streamGenerateContent" : "generateContent")}?key={apiKey}";
+            var requestUrl = $"{baseUrl}models/{model}:{(stream ? "streamGenerateContent" : "generateContent")}?key={apiKey}";
             if (stream)
             {
                 // Asks for server-sent events, which ProcessStreamResponse reads as "data: "
@@ -213,7 +213,7 @@ namespace AIStudio.Services.AI.Providers
                     {
                         // Six is the length of the "data: " prefix.
                         var jsonStr = line.Substring(6);
-                        var response_obj = JsonConvert.DeserializeAnonymousType(jsonStr, new
+                        var googleResponse = JsonConvert.DeserializeAnonymousType(jsonStr, new
                         {
                             candidates = new[] {
                                 new {
@@ -225,7 +225,7 @@ namespace AIStudio.Services.AI.Providers
                                 }
                             }
                         });
-                        var content = response_obj?.candidates?.FirstOrDefault()?.content?.parts?.FirstOrDefault()?.text;
+                        var content = googleResponse?.candidates?.FirstOrDefault()?.content?.parts?.FirstOrDefault()?.text;
                         // Empty chunks are neither logged nor passed on, so onChunk always gets
                         // non-empty text.
                         if (!string.IsNullOrEmpty(content))
