@@ -31,8 +31,7 @@ public class StatusBarService
         _statusBar.Progress(ref _progressCookie, 0, "", 0, 0);
         _statusBar.Clear();
         // Ensure the status bar is not frozen
-        int isFrozen = 0;
-        _statusBar.IsFrozen(out isFrozen);
+        _statusBar.IsFrozen(out int isFrozen);
         if (isFrozen != 0)
         {
             _statusBar.FreezeOutput(0);

@@ -216,11 +216,8 @@ namespace AIStudio.Options.Core
                 model = AIProviderConfig.GetDefaultModel(provider);
             }
 
-            int maxTokens = 4096;
-            double temperature = 0.3;
-
-            if (!int.TryParse(MaxTokensTextBox.Text, out maxTokens)) maxTokens = 4096;
-            if (!double.TryParse(TemperatureTextBox.Text, out temperature)) temperature = 0.3;
+            if (!int.TryParse(MaxTokensTextBox.Text, out int maxTokens)) maxTokens = 4096;
+            if (!double.TryParse(TemperatureTextBox.Text, out double temperature)) temperature = 0.3;
 
             maxTokens = Math.Max(1, Math.Min(maxTokens, 32000));
             temperature = Math.Max(0.0, Math.Min(temperature, 2.0));
