@@ -184,7 +184,7 @@ namespace IxteTor.SocksProxy
 
             // 读取服务器响应
             var response = new byte[2];
-            await ReadExactlyAsync(stream, response, 2, cancellationToken);
+            await ReadExactlyAsync(stream, response, response.Length, cancellationToken);
 
             // 如果服务器选择用户名/密码认证
             if (response[1] == 0x02 && !string.IsNullOrEmpty(_username))
@@ -204,7 +204,7 @@ namespace IxteTor.SocksProxy
                 await stream.WriteAsync(authReq, 0, authReq.Length, cancellationToken);
 
                 var authResponse = new byte[2];
-                await ReadExactlyAsync(stream, authResponse, 2, cancellationToken);
+                await ReadExactlyAsync(stream, authResponse, authResponse.Length, cancellationToken);
 
                 if (authResponse[1] != 0x00)
                 {
