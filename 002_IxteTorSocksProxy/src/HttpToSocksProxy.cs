@@ -1,4 +1,3 @@
-using IxteTor.SocksProxy;
 using System;
 using System.Linq;
 using System.Net;

@@ -1,4 +1,3 @@
-using IxteTor.SocksProxy;
 using System;
 
 namespace IxteTor.SocksProxy
